@@ -280,6 +280,10 @@ namespace com.torvinex.network
                     yield return null;
                 }
 
+                // A link that dropped by itself is closed here too, so its error text is read and
+                // its in-flight call is resent first.
+                CloseForRetry();
+
                 // An error text from the connection overrides the local error type with
                 // DISCONNECT.
                 if (string.IsNullOrEmpty(errorMessage))
@@ -373,8 +377,7 @@ namespace com.torvinex.network
 
         /// <summary>
         /// Drops the connection and puts the in-flight call back at index 0 with status Queued, so
-        /// it is sent again first and order holds. A cancelled call is left out of the queue but
-        /// stays in currentCall.
+        /// it is sent again first and order holds. A cancelled call is dropped.
         /// </summary>
         private void CloseForRetry()
         {
@@ -385,8 +388,8 @@ namespace com.torvinex.network
             {
                 currentCall.ResetStatus();
                 outbound.Insert(0, currentCall);
-                currentCall = null;
             }
+            currentCall = null;
         }
 
         private void HandleSendingTask()

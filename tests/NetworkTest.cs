@@ -26,6 +26,13 @@ namespace tests
         /// </summary>
         protected readonly List<string> events = new List<string>();
 
+        // The test thread blocks while it runs frames, and the sockets' callbacks need pool threads:
+        // with the pool's default of one thread a core they wait for the pool to grow.
+        static NetworkTest()
+        {
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         protected static Gateway StartGateway(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = null)
         {
             Gateway started = new Gateway(0, certificate);

@@ -54,6 +54,7 @@ namespace tests
         public void PushesGoToTheHandlerOrAreReported()
         {
             Connect(Config(gateway.Port));
+            Pump(() => gateway.Connections == 1);
             gateway.Command("push news");
             Pump(() => events.Count == 2);
             Assert.StartsWith("error Could not find message with token id: push-", events[1]);

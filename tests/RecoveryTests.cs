@@ -41,15 +41,66 @@ namespace tests
             unused.Start();
             int port = ((IPEndPoint)unused.LocalEndpoint).Port;
             unused.Stop();
-            Create(Config(port)).Connect();
+            NetworkConfiguration config = Config(port);
+            config.retryCount = 0;
+            Create(config).Connect();
             Pump(() => events.Count == 2);
             Assert.Equal(new[] { "disconnected", "fatal DISCONNECT" }, events);
+        }
+
+        [Fact]
+        public void DroppedLinkResendsTheCallFirst()
+        {
+            Connect(Config(gateway.Port));
+            gateway.Command("mute");
+            Listener listener = Send(network, "dropped");
+            Pump(() => gateway.Calls.Count == 1);
+            gateway.Command("mute");
+            gateway.Command("drop");
+            Pump(() => listener.Answers.Count == 1, 400);
+            Assert.Equal(2, gateway.Calls.Count);
+        }
+
+        [Fact]
+        public void CallCancelledInFlightDoesNotBlockTheNextAfterATimeout()
+        {
+            Connect(Config(gateway.Port));
+            gateway.Command("mute");
+            Listener cancelled = Send(network, "cancelled");
+            Pump(() => gateway.Calls.Count == 1);
+            cancelled.Call.Cancel();
+            Listener next = Send(network, "next");
+            gateway.Command("mute");
+            Pump(() => next.Answers.Count == 1);
+            Assert.Empty(cancelled.Answers);
+        }
+
+        [Fact]
+        public void HandshakeThatNeverEndsTimesOut()
+        {
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                NetworkConfiguration config = Config(((IPEndPoint)silent.LocalEndpoint).Port);
+                config.useSsl = true;
+                config.connectionTimeout = 200;
+                config.retryCount = 0;
+                Create(config).Connect();
+                Pump(() => events.Count == 2);
+                Assert.Equal(new[] { "disconnected", "fatal TIMEOUT" }, events);
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
 
         [Fact]
         public void UndecodableFrameReconnectsThenEndsInFatalDecode()
         {
             Connect(Config(gateway.Port));
+            Pump(() => gateway.Connections == 1);
             byte[] headerLengthOutOfRange = { 0x7f, 0xff, 0xff, 0xff };
             gateway.SendToAll(headerLengthOutOfRange);
             Pump(() => gateway.Connections == 2 && network.ConnectionInfo.State == NetworkState.Connected);

@@ -58,21 +58,24 @@ namespace gateway
         public void Stop()
         {
             listener.Stop();
-            lock (clients)
-            {
-                foreach (Stream client in clients)
-                    client.Dispose();
-            }
+            Command("drop");
         }
 
         /// <summary>
-        /// push TEXT | wait | redirect PORT | mute
+        /// push TEXT | wait | redirect PORT | mute | drop
         /// </summary>
         public void Command(string line)
         {
             string[] words = line.Trim().Split(' ', 2);
             switch (words[0])
             {
+                case "drop":
+                    lock (clients)
+                    {
+                        foreach (Stream client in clients)
+                            client.Dispose();
+                    }
+                    break;
                 case "push":
                     ServerClientMessageHeader header = NewHeader("push-" + Interlocked.Increment(ref pushCount));
                     SendToAll(Frame(header, Encoding.UTF8.GetBytes(words.Length > 1 ? words[1] : "")));
@@ -89,7 +92,7 @@ namespace gateway
                     Log(muted ? "muted" : "unmuted");
                     break;
                 default:
-                    Log("commands: push TEXT | wait | redirect PORT | mute");
+                    Log("commands: push TEXT | wait | redirect PORT | mute | drop");
                     break;
             }
         }
@@ -116,7 +119,7 @@ namespace gateway
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
                 // stopped
             }
@@ -164,9 +167,11 @@ namespace gateway
             int headerLength = NetworkUtils.byteArrayToInt(frame[..4]);
             ClientServerMessageHeader call = headerExternalizer.Parse<ClientServerMessageHeader>(frame[4..(4 + headerLength)]);
             byte[] payload = frame[(4 + headerLength)..];
+            // decided before the call is seen in Calls, so an unmute that follows it counts from the next call
+            bool answer = !muted;
             lock (Calls) Calls.Add(call);
             Log("<<< " + call.service + " " + call.tokenid + " size: " + payload.Length);
-            if (muted)
+            if (!answer)
                 return;
 
             ServerClientMessageHeader header = NewHeader(call.tokenid);
