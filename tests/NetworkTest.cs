@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using com.torvinex.network;
@@ -33,7 +34,7 @@ namespace tests
             ThreadPool.SetMinThreads(16, 16);
         }
 
-        protected static Gateway StartGateway(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = null)
+        protected static Gateway StartGateway(X509Certificate2 certificate = null)
         {
             Gateway started = new Gateway(0, certificate);
             started.Log = line => { };
@@ -64,11 +65,10 @@ namespace tests
             return network;
         }
 
-        protected DalneTec Connect(NetworkConfiguration config)
+        protected void Connect(NetworkConfiguration config)
         {
             Create(config).Connect();
             Pump(() => network.ConnectionInfo.State == NetworkState.Connected);
-            return network;
         }
 
         protected static Listener Send(DalneTec network, string text, string service = "echo")

@@ -13,9 +13,12 @@ namespace tests
         {
             NetworkConfiguration config = Config(gateway.Port);
             config.retryCount = 2;
+            config.responseTimeout = 10000;
             Connect(config);
             gateway.Command("mute");
             Listener listener = Send(network, "late");
+            // the listener's own expiry, well inside the Pump's bound
+            listener.TimeoutMilliseconds = 300;
             Pump(() => gateway.Calls.Count == 2);
             gateway.Command("mute");
             Pump(() => listener.Answers.Count == 1);
