@@ -95,8 +95,6 @@ namespace com.torvinex.network
 
         public void Connect()
         {
-            // Reset here so OnNetworkConnected fires once per Connect, not once per retry.
-            sentConnectedEvent = false;
             if (Config == null)
             {
                 throw new Exception("Attempted to start connection with null NetworkConfiguration");
@@ -105,6 +103,8 @@ namespace com.torvinex.network
             // run at once.
             if (State == NetworkState.NotConnected)
             {
+                // Reset here so OnNetworkConnected fires once per Connect, not once per retry.
+                sentConnectedEvent = false;
                 StopAllCoroutines();
                 StartCoroutine(ConnectionTask());
             }
@@ -172,14 +172,15 @@ namespace com.torvinex.network
 
         /// <summary>
         /// Keeps the connection's error text so the loop can report DISCONNECT instead of the last
-        /// local error.
+        /// local error. It is read before the close, so an error that the close itself causes
+        /// does not count.
         /// </summary>
         private void Close()
         {
             if (connection != null)
             {
-                connection.Close();
                 if (!string.IsNullOrEmpty(connection.ErrorMessage))  errorMessage = connection.ErrorMessage;
+                connection.Close();
                 connection = null;
             }
         }

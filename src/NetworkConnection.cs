@@ -137,7 +137,7 @@ namespace com.torvinex.network
 						// setup ssl
 						SslStream secureStream = new SslStream(tcpClient.GetStream(), false, new RemoteCertificateValidationCallback(ValidateServerCertificate), null);
 						stream = secureStream; 
-						secureStream.BeginAuthenticateAsClient(host, null, SslProtocols.Tls, false, streamResult => {
+						secureStream.BeginAuthenticateAsClient(host, null, SslProtocols.None, false, streamResult => {
                             try {
                                 secureStream.EndAuthenticateAsClient(streamResult);   
                                 if (streamResult.IsCompleted && State == NetworkState.Connecting) {
@@ -190,10 +190,10 @@ namespace com.torvinex.network
 			}
 		}
 
-		void ReadMessageHeader()
+		void ReadMessageHeader(byte[] buffer = null, int bytesRead = 0)
 		{
-			byte[] buffer = new byte[FRAME_LENGTH_SIZE];
-			stream.BeginRead(buffer, 0, FRAME_LENGTH_SIZE, result => {
+			if (buffer == null) buffer = new byte[FRAME_LENGTH_SIZE];
+			stream.BeginRead(buffer, bytesRead, FRAME_LENGTH_SIZE - bytesRead, result => {
 				if (State != NetworkState.Connected)
 					return;
 
@@ -215,6 +215,10 @@ namespace com.torvinex.network
 					return;
 				}
 				BumpLastActivityTime();
+				if (bytesRead + read < FRAME_LENGTH_SIZE) {
+					ReadMessageHeader(buffer, bytesRead + read); // just need more.
+					return;
+				}
 
 				int bufferLength = NetworkUtils.byteArrayToInt(buffer);
 

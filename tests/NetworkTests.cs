@@ -1,5 +1,9 @@
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using com.torvinex.network;
+using com.torvinex.network.proto;
 using Xunit;
 
 namespace tests
@@ -64,6 +68,38 @@ namespace tests
             gateway.Command("push more news");
             Pump(() => pushes.Count == 1);
             Assert.Equal("more news", pushes[0]);
+        }
+
+        [Fact]
+        public void FrameWhoseLengthArrivesInPiecesIsRead()
+        {
+            ServerClientMessageHeader header = new ServerClientMessageHeader();
+            header.tokenid = "split";
+            byte[] encodedHeader = new HeaderExternalizer().GetBytes(header);
+            byte[] body = [.. NetworkUtils.intToByteArray(encodedHeader.Length), .. encodedHeader, .. Encoding.UTF8.GetBytes("in pieces")];
+            byte[] frame = [.. NetworkUtils.intToByteArray(body.Length), .. body];
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            try
+            {
+                List<string> pushes = new List<string>();
+                Create(Config(((IPEndPoint)server.LocalEndpoint).Port)).OnPushMessageReceived += response => pushes.Add(Encoding.UTF8.GetString(response.payload));
+                network.Connect();
+                Pump(() => server.Pending());
+                using (TcpClient client = server.AcceptTcpClient())
+                {
+                    client.NoDelay = true;
+                    client.GetStream().Write(frame, 0, 2);
+                    Frames(100);
+                    client.GetStream().Write(frame, 2, frame.Length - 2);
+                    Pump(() => pushes.Count == 1);
+                }
+                Assert.Equal("in pieces", pushes[0]);
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
 
         [Fact]

@@ -8,11 +8,25 @@ using Xunit;
 namespace tests
 {
     /// <summary>
-    /// Needs OPENSSL_CONF naming openssl.cnf (TLS 1.0), as the README's test command sets it.
+    /// The gateway serves the system's default TLS versions, as a current server does.
     /// </summary>
     public class TlsTests : NetworkTest
     {
-        private static X509Certificate2 SelfSignedForLocalhost()
+        // Trusted in the CurrentUser Root store, an authority makes the chain trusted; a
+        // self-signed server certificate there is not.
+        private static readonly X509Certificate2 authority = Authority();
+
+        private static X509Certificate2 Authority()
+        {
+            using (RSA key = RSA.Create(2048))
+            {
+                CertificateRequest request = new CertificateRequest("CN=test authority", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+                return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(2));
+            }
+        }
+
+        private static X509Certificate2 LocalhostCertificate()
         {
             using (RSA key = RSA.Create(2048))
             {
@@ -20,7 +34,7 @@ namespace tests
                 SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
                 names.AddDnsName("localhost");
                 request.CertificateExtensions.Add(names.Build());
-                using (X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)))
+                using (X509Certificate2 certificate = request.Create(authority, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1), Guid.NewGuid().ToByteArray()).CopyWithPrivateKey(key))
                     return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null);
             }
         }
@@ -37,13 +51,12 @@ namespace tests
         [Fact]
         public void TrustedCertificateCarriesCalls()
         {
-            X509Certificate2 certificate = SelfSignedForLocalhost();
-            X509Certificate2 trusted = X509CertificateLoader.LoadCertificate(certificate.RawData);
+            X509Certificate2 trusted = X509CertificateLoader.LoadCertificate(authority.RawData);
             using (X509Store roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 roots.Open(OpenFlags.ReadWrite);
                 roots.Add(trusted);
-                Gateway tlsGateway = StartGateway(certificate);
+                Gateway tlsGateway = StartGateway(LocalhostCertificate());
                 try
                 {
                     Connect(TlsConfig(tlsGateway));
@@ -62,7 +75,7 @@ namespace tests
         [Fact]
         public void UntrustedCertificateIsRefused()
         {
-            Gateway tlsGateway = StartGateway(SelfSignedForLocalhost());
+            Gateway tlsGateway = StartGateway(LocalhostCertificate());
             try
             {
                 Create(TlsConfig(tlsGateway)).Connect();
