@@ -75,8 +75,7 @@ namespace tests
         {
             ServerClientMessageHeader header = new ServerClientMessageHeader();
             header.tokenid = "split";
-            byte[] encodedHeader = new HeaderExternalizer().GetBytes(header);
-            byte[] body = [.. NetworkUtils.intToByteArray(encodedHeader.Length), .. encodedHeader, .. Encoding.UTF8.GetBytes("in pieces")];
+            byte[] body = gateway.Frame(header, Encoding.UTF8.GetBytes("in pieces"));
             byte[] frame = [.. NetworkUtils.intToByteArray(body.Length), .. body];
             TcpListener server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();

@@ -199,7 +199,7 @@ namespace gateway
         }
 
         // [int32 header length][ServerClientMessageHeader][payload]
-        private byte[] Frame(ServerClientMessageHeader header, byte[] payload)
+        public byte[] Frame(ServerClientMessageHeader header, byte[] payload)
         {
             byte[] encodedHeader = headerExternalizer.GetBytes(header);
             return [.. NetworkUtils.intToByteArray(encodedHeader.Length), .. encodedHeader, .. payload];
