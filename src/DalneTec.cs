@@ -433,8 +433,7 @@ namespace com.torvinex.network
             header.tokenid = "ping";
 
             incrementalID++;
-            NetworkCall call = new NetworkCall(new byte[0], header, null, this, incrementalID);
-            return call;
+            return new NetworkCall(new byte[0], header, null, this, incrementalID);
         }
 
         /// <summary>

@@ -49,7 +49,7 @@ namespace com.torvinex.network
             NetworkConfiguration config = this.network.Config;
 			
 			// first decide if supports-compression flag needs to be set
-			header.supportsCompression = config.useCompression;;
+			header.supportsCompression = config.useCompression;
 
             // header is subject to change
             byte[] encodedClientHeader = config.headerExternalizer.GetBytes(header);
@@ -91,9 +91,7 @@ namespace com.torvinex.network
             {
                 string listenerType = (responseListener != null ? responseListener.GetType().FullName : "unknown");
 
-                DateTime now = DateTime.UtcNow;
-
-                header.tokenid = listenerType + "-" + uid + "-" + now.Ticks;
+                header.tokenid = listenerType + "-" + uid + "-" + DateTime.UtcNow.Ticks;
             }
         }
 
